@@ -158,9 +158,9 @@ namespace SetupApacheServer
 
         void SetupService()
         {
-            // Relative path resolves against the working directory set to the root directory in
-            // ExecCmd.
-            ExecCmd(@"Apache2.2\bin\httpd", "-k install -n Apache4U8AppServer");
+            // Anchored at the root directory: Mono looks a relative program name up against the
+            // current directory, not the working directory set in ExecCmd.
+            ExecCmd(Path.Combine(_rootDir, @"Apache2.2\bin\httpd"), "-k install -n Apache4U8AppServer");
         }
 
 
