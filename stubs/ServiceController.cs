@@ -10,13 +10,13 @@ namespace System.ServiceProcess
 
     public class ServiceController
     {
+        readonly string path;
+
         ServiceController(string path)
         {
             this.path = path;
             Refresh();
         }
-
-        readonly string path;
 
         public string ServiceName
         {
