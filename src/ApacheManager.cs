@@ -55,8 +55,7 @@ namespace SetupApacheServer
         {
             try
             {
-                // Any exception below is only logged, so a failed setup leaves Main without an
-                // error exit.
+                // Any exception below is logged, not thrown, and gives the process exit code 1.
                 var service = GetService();
                 if (service == null)
                 {
@@ -84,6 +83,7 @@ namespace SetupApacheServer
             catch (Exception exp)
             {
                 Logger.Log(exp.Message + "\r\n" + exp.StackTrace);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -158,7 +158,7 @@ namespace SetupApacheServer
 
         void SetupService()
         {
-            // Anchored at the root directory: Mono looks a relative program name up against the
+            // Anchored at the root directory: a relative program name is looked up against the
             // current directory, not the working directory set in ExecCmd.
             ExecCmd(Path.Combine(_rootDir, @"Apache2.2\bin\httpd"), "-k install -n Apache4U8AppServer");
         }
@@ -176,21 +176,23 @@ namespace SetupApacheServer
         /// </summary>
         string ExecCmd(string fileName, string args)
         {
-            var p = new Process();
-            var pi = new ProcessStartInfo();
-            pi.UseShellExecute = false;
-            pi.CreateNoWindow = true;
-            pi.RedirectStandardError = true;
-            pi.RedirectStandardInput = true;
-            pi.RedirectStandardOutput = true;
-            pi.FileName = fileName;
-            pi.Arguments = args;
-            pi.WorkingDirectory = _rootDir;//进程工作目录
-            p.StartInfo = pi;
-            p.Start();
-            var processOutputString = p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            return processOutputString;
+            using (var p = new Process())
+            {
+                var pi = new ProcessStartInfo();
+                pi.UseShellExecute = false;
+                pi.CreateNoWindow = true;
+                pi.RedirectStandardError = true;
+                pi.RedirectStandardInput = true;
+                pi.RedirectStandardOutput = true;
+                pi.FileName = fileName;
+                pi.Arguments = args;
+                pi.WorkingDirectory = _rootDir;//进程工作目录
+                p.StartInfo = pi;
+                p.Start();
+                var processOutputString = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                return processOutputString;
+            }
         }
     }
 }

@@ -136,7 +136,10 @@ namespace SetupApacheServer.Tests
             {
                 File.Move(original + ".away", original);
             }
+            var exitCode = Environment.ExitCode;
+            Environment.ExitCode = 0;
 
+            Assert.Equal(1, exitCode);
             var last = logged[logged.Count - 1];
             Assert.Contains("httpd.conf", last);
             Assert.Contains("at SetupApacheServer.ApacheManager.ConfigApache", last);
