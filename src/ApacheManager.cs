@@ -96,11 +96,11 @@ namespace SetupApacheServer
                 var service = services[i];
                 if (service.ServiceName == SERVICE_NAME)
                 {
-                    Logger.Log("已安装服务：Apache4U8AppServer");
+                    Logger.Log("已安装服务：" + SERVICE_NAME);
                     return service;
                 }
             }
-            Logger.Log("没有安装服务：Apache4U8AppServer");
+            Logger.Log("没有安装服务：" + SERVICE_NAME);
             return null;
 
         }
@@ -149,25 +149,25 @@ namespace SetupApacheServer
 
         void StopService()
         {
-            ExecCmd("net", "stop Apache4U8AppServer");
+            ExecCmd("net", "stop " + SERVICE_NAME);
         }
         void DeleteService()
         {
-            ExecCmd("sc", "delete Apache4U8AppServer");
+            ExecCmd("sc", "delete " + SERVICE_NAME);
         }
 
         void SetupService()
         {
             // Anchored at the root directory: a relative program name is looked up against the
             // current directory, not the working directory set in ExecCmd.
-            ExecCmd(Path.Combine(_rootDir, @"Apache2.2\bin\httpd"), "-k install -n Apache4U8AppServer");
+            ExecCmd(Path.Combine(_rootDir, @"Apache2.2\bin\httpd"), "-k install -n " + SERVICE_NAME);
         }
 
 
 
         void StartService()
         {
-            ExecCmd("net", "start Apache4U8AppServer");
+            ExecCmd("net", "start " + SERVICE_NAME);
         }
 
         /// <summary>
