@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System;
 using System.Diagnostics;
 using System.ServiceProcess;
@@ -120,7 +119,7 @@ namespace SetupApacheServer
         void SetupAspNetModule()
         {
             var dll = Path.Combine(_rootDir, @"OriginalFiles\mod_aspdotnet\Apache.Web.dll");
-            var result = ExecCmd("gacutil", string.Format("/i \"{0}\"", dll));
+            ExecCmd("gacutil", string.Format("/i \"{0}\"", dll));
         }
 
         void ConfigApache()
